@@ -1,0 +1,31 @@
+namespace Plugin.Common
+{
+    public enum DataTypeIEC
+    {
+        BOOL,
+        BYTE,
+        WORD,
+        DWORD,
+        LWORD,
+        SINT,
+        INT,
+        DINT,
+        LINT,
+        USINT,
+        UINT,
+        UDINT,
+        ULINT,
+        REAL,
+        LREAL,
+        TIME,
+        DATE,
+        TOD,
+        DT,
+        STRING,
+        WSTRING,
+        WEIGHT,
+        WEIGHT_UNIT,
+        WEIGHT_RAW,
+        WEIGHT_KG
+    }
+}

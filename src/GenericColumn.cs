@@ -1,0 +1,9 @@
+using System;
+
+namespace Plugin.Common
+{
+    [Serializable]
+    public class GenericColumn
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Plugin.Common
+{
+    public class Project
+    {
+        public string Name { get; set; }
+    }
+}
