@@ -170,10 +170,6 @@ namespace Microsoft.Office.Interop.Access.Dao
 
         internal static TableDefs Load(string path)
         {
-            if (File.Exists(path) == false)
-            {
-                throw new FileNotFoundException("Could not find file '" + path + "'.", path);
-            }
             return Read(File.ReadAllBytes(path));
         }
 
