@@ -129,11 +129,22 @@ namespace Plugin.Common
                                 // A "_raw" value of "*" is the column default set by
                                 // UpdateTableSchema. It marks a row that has never had a
                                 // serialized Weight, so one is built from the value and unit
-                                // columns.
+                                // columns. Rows that the table held before the WEIGHT field was
+                                // added have null, not the defaults, in its columns, so a null
+                                // "_raw" is the same marker and a null value or unit gets its
+                                // default.
                                 string raw = Convert.ToString(table.Rows[row][field.Ident + "_raw"]);
-                                if (raw == "*")
+                                if (raw == "*" || raw == "")
                                 {
                                     Weight val = new Weight();
+                                    if (table.Rows[row][field.Ident + "_unit"] == DBNull.Value)
+                                    {
+                                        table.Rows[row][field.Ident + "_unit"] = "kg";
+                                    }
+                                    if (table.Rows[row][field.Ident] == DBNull.Value)
+                                    {
+                                        table.Rows[row][field.Ident] = 0.0;
+                                    }
                                     val.Unit = EnumEx.GetValueFromDescription<WeightUnit>(Convert.ToString(table.Rows[row][field.Ident + "_unit"]));
                                     val.Value = Convert.ToDouble(table.Rows[row][field.Ident]);
                                     val.Update(true, true);
@@ -165,7 +176,10 @@ namespace Plugin.Common
                         // Only rows changed above are written back, because UpdateTableData uses
                         // the DataTable's row states. An error here ends the whole check with
                         // false, and later tables are left unchecked.
-                        DatabaseFactory.UpdateTableData(deviceTable.Device, table);
+                        if (DatabaseFactory.UpdateTableData(deviceTable.Device, table) != 0)
+                        {
+                            return false;
+                        }
 
                     }
                     catch (Exception ex)
@@ -489,8 +503,9 @@ namespace Plugin.Common
                                 break;
                             case DataTypeIEC.WORD:
                                 deftValue = "0";
-                                type = DataTypeEnum.dbInteger;
+                                type = DataTypeEnum.dbLong;
                                 validationText = field.Ident + ": Number must be between 0 and 65536";
+                                validationRule = "BETWEEN 0 AND 65536";
                                 break;
                         }
 
@@ -500,11 +515,11 @@ namespace Plugin.Common
 
                             if (type == DataTypeEnum.dbComplexText)
                             {
-                                // A WEIGHT value column is a Double. Any other type means the
-                                // field used to be something else, so the column and its
-                                // companions are dropped and then rebuilt below. This loses the
-                                // data in them.
-                                if (dbField.Type != (short)DataTypeEnum.dbDouble)
+                                // A WEIGHT value column is a Double with a "_raw" companion. Any
+                                // other type, or a Double without "_raw", means the field used to
+                                // be something else, so the column and its companions are dropped
+                                // and then rebuilt below. This loses the data in them.
+                                if (dbField.Type != (short)DataTypeEnum.dbDouble || tableFields.Find(p => p.Name.ToLower() == field.Ident.ToLower() + "_raw") == null)
                                 {
                                     
                                     // The secondary key is dropped before a column is deleted,

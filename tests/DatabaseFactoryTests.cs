@@ -59,6 +59,11 @@ namespace Plugin.Common.Tests
             Assert.Equal(new[] { typeof(int), typeof(string), typeof(short), typeof(double), typeof(string), typeof(string), typeof(double) }, columns.Cast<DataColumn>().Select(c => c.DataType));
             Assert.Equal(10, table.fields[0].Size);
             Assert.Equal(3163, Insert(table, "ElevenChars", 1, 1.0, "kg"));
+
+            table.fields[1].DataTypeIEC = DataTypeIEC.WORD;
+            Assert.True(DatabaseFactory.UpdateTableSchema(table.Device));
+            Assert.Equal(0, Insert(table, "A", 65535, 1.0, "kg"));
+            Assert.Equal(65535, Rows(table)[0]["Count"]);
         }
 
         [Fact]
@@ -79,6 +84,12 @@ namespace Plugin.Common.Tests
             Assert.Equal(new[] { "AutoID", "Lot", "Count" }, columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(typeof(int), columns["Count"].DataType);
             Assert.All(Rows(table), row => Assert.Equal(DBNull.Value, row["Count"]));
+
+            table.fields[1].DataTypeIEC = DataTypeIEC.LREAL;
+            Assert.True(DatabaseFactory.UpdateTableSchema(table.Device));
+            table.fields[1].DataTypeIEC = DataTypeIEC.WEIGHT;
+            Assert.True(DatabaseFactory.UpdateTableSchema(table.Device));
+            Assert.Contains("Count_raw", DatabaseFactory.GetTableColumns(table.Device, "Weighings").Cast<DataColumn>().Select(c => c.ColumnName));
         }
 
         [Fact]
@@ -98,6 +109,11 @@ namespace Plugin.Common.Tests
             Assert.Equal(0, DatabaseFactory.UpdateTableData(table.Device, data));
             Assert.True(DatabaseFactory.CompactAndRepair(table.Device));
             Assert.Equal(new[] { 7.0, 1.5 }, Rows(table).Select(r => (double)r["Gross_kg"]));
+
+            table.fields.Add(new DeviceField { Ident = "Tare", DataTypeIEC = DataTypeIEC.WEIGHT });
+            Assert.True(DatabaseFactory.UpdateTableSchema(table.Device));
+            Assert.True(DatabaseFactory.CompactAndRepair(table.Device));
+            Assert.All(Rows(table), row => Assert.Equal(new object[] { 0.0, "kg", 0.0 }, new[] { row["Tare"], row["Tare_unit"], row["Tare_kg"] }));
 
             Device newDevice = new Device { Project = new Project { Name = "Tests" }, GUID = Guid.NewGuid().ToString() };
             Assert.True(DatabaseFactory.CompactAndRepair(newDevice));
