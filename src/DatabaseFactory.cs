@@ -55,7 +55,7 @@ namespace Plugin.Common
 
                     if (File.Exists(databasePath) == false)
                     {
-                        engine.CreateDatabase(databasePath, ";LANGID=0x0409;CP=1252;COUNTRY=0", Type.Missing);
+                        engine.CreateDatabase(databasePath, ";LANGID=0x0409;CP=1252;COUNTRY=0", Type.Missing).Close();
 
                         // Locks are released and the engine dropped before permissions are changed
                         // on the new file.
@@ -104,9 +104,10 @@ namespace Plugin.Common
                 if (fieldList.Count == 0) { continue; }
                 lock (locker)
                 {
+                    OleDbConnection oConn = null;
                     try
                     {
-                        OleDbConnection oConn = new OleDbConnection("Provider=Microsoft.ACE.OLEDB.12.0;data source=" + databasePath2);
+                        oConn = new OleDbConnection("Provider=Microsoft.ACE.OLEDB.12.0;data source=" + databasePath2);
                         oConn.Open();
                         OleDbDataAdapter oAdapter = new OleDbDataAdapter();
                         OleDbCommand oCommand = new OleDbCommand();
@@ -184,6 +185,10 @@ namespace Plugin.Common
                     }
                     catch (Exception ex)
                     {
+                        if (oConn != null)
+                        {
+                            oConn.Close();
+                        }
                         MessageBoxManager.Register();
                         MessageBox.Show(ex.Message, "Check Database", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         MessageBoxManager.Unregister();
@@ -200,69 +205,76 @@ namespace Plugin.Common
 
         public static void UpdateSecondaryKey(DeviceTable deviceTable, bool unique)
         {
-
-            List<string> tmp = new List<string>();
-
-            string databasePath = projectPath + deviceTable.Device.Project.Name + @"\" + deviceTable.Device.GUID + @"\Data.accdb";
-
-            DBEngine engine = new DBEngine();
-            Database database = null;
-            try
-            {
-                database = engine.OpenDatabase(databasePath, true, false, Missing.Value);
-            }
-            catch (Exception ex)
-            {
-                // If the file cannot be opened exclusively, nothing is changed and no error is
-                // reported.
-                return;
-            }
-
-            TableDef fooTable = database.TableDefs[deviceTable.Name];
-
-            Index myIndex = fooTable.Indexes["SecondaryKey"];
-
-            // Only a unique index is replaced, with a non-unique one on the same fields. A
-            // non-unique index is left alone, so the unique flag is ignored when it is true.
-            if (myIndex.Unique == true)
+            lock (locker)
             {
 
-                foreach (dynamic oldIndexItem in myIndex.Fields)
+                List<string> tmp = new List<string>();
+
+                string databasePath = projectPath + deviceTable.Device.Project.Name + @"\" + deviceTable.Device.GUID + @"\Data.accdb";
+
+                DBEngine engine = new DBEngine();
+                Database database = null;
+                try
                 {
-                    tmp.Add(((Field)oldIndexItem).Name);
+                    database = engine.OpenDatabase(databasePath, true, false, Missing.Value);
+                }
+                catch (Exception ex)
+                {
+                    // If the file cannot be opened exclusively, nothing is changed and no error is
+                    // reported.
+                    return;
                 }
 
                 try
                 {
-                    fooTable.Indexes.Delete("SecondaryKey");
+                    TableDef fooTable = database.TableDefs[deviceTable.Name];
+
+                    Index myIndex = fooTable.Indexes["SecondaryKey"];
+
+                    // Only a unique index is replaced, with a non-unique one on the same fields. A
+                    // non-unique index is left alone, so the unique flag is ignored when it is true.
+                    if (myIndex.Unique == true)
+                    {
+
+                        foreach (dynamic oldIndexItem in myIndex.Fields)
+                        {
+                            tmp.Add(((Field)oldIndexItem).Name);
+                        }
+
+                        try
+                        {
+                            fooTable.Indexes.Delete("SecondaryKey");
+                        }
+                        catch (Exception ex)
+                        {
+
+                        }
+
+                        // The index has to be created again, because the unique setting of an index that
+                        // was already appended cannot be changed.
+                        myIndex = fooTable.CreateIndex("SecondaryKey");
+                        myIndex.Name = "SecondaryKey";
+                        myIndex.Primary = false;
+                        myIndex.Required = true;
+                        myIndex.IgnoreNulls = false;
+                        myIndex.Unique = false;
+
+                        foreach (string item in tmp)
+                        {
+                            myIndex.Fields.Append(fooTable.CreateField(item, Missing.Value, Missing.Value));
+                        }
+
+                        fooTable.Indexes.Append(myIndex);
+
+                    }
                 }
-                catch (Exception ex)
+                finally
                 {
-
+                    database.Close();
                 }
-
-                // The index has to be created again, because the unique setting of an index that
-                // was already appended cannot be changed.
-                myIndex = fooTable.CreateIndex("SecondaryKey");
-                myIndex.Name = "SecondaryKey";
-                myIndex.Primary = false;
-                myIndex.Required = true;
-                myIndex.IgnoreNulls = false;
-                myIndex.Unique = false;
-
-                foreach (string item in tmp)
-                {
-                    myIndex.Fields.Append(fooTable.CreateField(item, Missing.Value, Missing.Value));
-                }
-
-                fooTable.Indexes.Append(myIndex);
-
+                database = null;
+                engine = null;
             }
-
-
-            database.Close();
-            database = null;
-            engine = null;
 
         }
 
@@ -300,432 +312,438 @@ namespace Plugin.Common
 
 
 
-                foreach (DeviceTable table in device.Tables)
+                try
                 {
-
-                    List<DeviceField> keyFieldList = table.fields.FindAll(p => p.Index == true);
-                    List<Field> tableFields = new List<Field>();
-
-
-
-                    Index primaryKey;
-                    Index secondaryKey = null;
-
-                    TableDef tableDef = null;
-
-
-
-                    // Looking up a missing TableDef throws, and that exception is used to create
-                    // the table with an auto-increment AutoID column.
-                    try
-                    {
-                        tableDef = database.TableDefs[table.Name];
-                    }
-                    catch (Exception ex)
-                    {
-                        tableDef = database.CreateTableDef(table.Name);
-
-
-                        Field refField = tableDef.CreateField(primaryKeyName, DataTypeEnum.dbLong);
-
-                        // 16 is the auto-increment attribute for a Long field, which makes AutoID
-                        // the key that the engine assigns.
-                        refField.Attributes = 16;
-
-                        tableDef.Fields.Append(refField);
-
-                        database.TableDefs.Append(tableDef);
-                    }
-
-                    foreach (Field f in tableDef.Fields)
-                    {
-                        tableFields.Add(f);
-                    }
-
-                    if (tableFields.Find(p => p.Name == primaryKeyName) == null)
-                    {
-                        Field refField = tableDef.CreateField(primaryKeyName, DataTypeEnum.dbLong);
-
-                        refField.Attributes = 16;
-
-                        tableDef.Fields.Append(refField);
-                    }
-
-                    Indexes indexes = tableDef.Indexes;
-
-                    // A missing PrimaryKey index throws on lookup, so the catch builds one on
-                    // AutoID. UpdateTableData needs this index for Seek.
-                    try
-                    {
-                        primaryKey = indexes["PrimaryKey"];
-                    }
-                    catch (Exception ex)
-                    {
-                        Index tmpPrimaryKey = tableDef.CreateIndex("PrimaryKey");
-                        tmpPrimaryKey.Name = "PrimaryKey";
-                        tmpPrimaryKey.Required = true;
-                        tmpPrimaryKey.Primary = true;
-                        tmpPrimaryKey.IgnoreNulls = false;
-                        tmpPrimaryKey.Fields.Append(tableDef.CreateField(primaryKeyName, Missing.Value, Missing.Value));
-
-
-                        tableDef.Indexes.Append(tmpPrimaryKey);
-                        tableFields.Add(tableDef.Fields[primaryKeyName]);
-                    }
-
-                    try
-                    {
-                        secondaryKey = indexes["SecondaryKey"];
-
-                    }
-                    catch (Exception ex)
+                    foreach (DeviceTable table in device.Tables)
                     {
 
-                        secondaryKey = null;
-                    }
+                        List<DeviceField> keyFieldList = table.fields.FindAll(p => p.Index == true);
+                        List<Field> tableFields = new List<Field>();
 
-                    // The type is declared outside the loop, so a DataTypeIEC that has no case
-                    // here keeps the type of the field before it.
-                    DataTypeEnum type = DataTypeEnum.dbInteger;
-                    foreach (var field in table.fields)
-                    {
-                        string validationText = null;
-                        string validationRule = null;
-                        int size = 0;
-                        string deftValue = null;
-                        bool allowZeroLength = false;
 
-                        switch (field.DataTypeIEC)
+
+                        Index primaryKey;
+                        Index secondaryKey = null;
+
+                        TableDef tableDef = null;
+
+
+
+                        // Looking up a missing TableDef throws, and that exception is used to create
+                        // the table with an auto-increment AutoID column.
+                        try
                         {
-                            case DataTypeIEC.BOOL:
-                                deftValue = "false";
-                                type = DataTypeEnum.dbBoolean;
-                                break;
-                            case DataTypeIEC.BYTE:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbByte;
-                                break;
-                            case DataTypeIEC.DATE:
-                                deftValue = "Date()";
-                                size = 0;
-                                type = DataTypeEnum.dbDate;
-                                break;
-                            case  DataTypeIEC.DINT:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbLong;
-                                break;
-                            case DataTypeIEC.DT:
-                                deftValue = "Now()";
-                                size = 50;
-                                type = DataTypeEnum.dbDate;
-                                break;
-                            case DataTypeIEC.DWORD:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbLong;
-                                break;
-                            case DataTypeIEC.INT:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbInteger;
-                                break;
-                            case DataTypeIEC.LINT:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbText;
-                                break;
-                            case DataTypeIEC.LREAL:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbDouble;
-                                break;
-                            case DataTypeIEC.LWORD:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbText;
-                                break;
-                            case DataTypeIEC.REAL:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbSingle;
-                                break;
-                            case DataTypeIEC.SINT:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbInteger;
-                                validationText = field.Ident + ": Number must be between -127 and 127";
-                                validationRule = "BETWEEN -127 AND 127";
-                                break;
-                            case DataTypeIEC.STRING:
-                                deftValue = "";
-                                allowZeroLength = true;
-                                type = DataTypeEnum.dbText;
-                                // Each STRING field uses one byte per character, and one character
-                                // is taken off the size, so 88 bits give 11 bytes and a text size
-                                // of 10. WSTRING uses 16 bits per character.
-                                size = ((field.Bits / 8) - 1);
-                                field.Size = size;
-                                break;
-                            case DataTypeIEC.WSTRING:
-                                deftValue = "";
-                                allowZeroLength = true;
-                                type = DataTypeEnum.dbText;
-                                size = ((field.Bits / 16) - 1);
-                                field.Size = size;
-                                break;
-                            case DataTypeIEC.TIME:
-                                deftValue = "0";
-                                size = 0;
-                                type = DataTypeEnum.dbDouble;
-                                break;
-                            case DataTypeIEC.TOD:
-                                deftValue = "Time()";
-                                size = 0;
-                                type = DataTypeEnum.dbDate;
-                                break;
-                            case DataTypeIEC.UDINT:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbDouble;
-                                break;
-                            case DataTypeIEC.UINT:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbLong;
-                                validationText = field.Ident + ": Number must be between 0 and 65536";
-                                validationRule = "BETWEEN 0 AND 65536";
-                                break;
-                            case DataTypeIEC.ULINT:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbText;
-                                break;
-                            case DataTypeIEC.USINT:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbByte;
-                                break;
-                            // WEIGHT is marked with dbComplexText only as a flag inside this
-                            // method. It is stored as a Double value column plus "_unit", "_raw"
-                            // and "_kg" columns, and no complex field is ever created.
-                            case DataTypeIEC.WEIGHT:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbComplexText;
-                                break;
-                            case DataTypeIEC.WORD:
-                                deftValue = "0";
-                                type = DataTypeEnum.dbLong;
-                                validationText = field.Ident + ": Number must be between 0 and 65536";
-                                validationRule = "BETWEEN 0 AND 65536";
-                                break;
+                            tableDef = database.TableDefs[table.Name];
+                        }
+                        catch (Exception ex)
+                        {
+                            tableDef = database.CreateTableDef(table.Name);
+
+
+                            Field refField = tableDef.CreateField(primaryKeyName, DataTypeEnum.dbLong);
+
+                            // 16 is the auto-increment attribute for a Long field, which makes AutoID
+                            // the key that the engine assigns.
+                            refField.Attributes = 16;
+
+                            tableDef.Fields.Append(refField);
+
+                            database.TableDefs.Append(tableDef);
                         }
 
-                        Field dbField = tableFields.Find(p => p.Name.ToLower() == field.Ident.ToLower());
-                        if (dbField != null)
+                        foreach (Field f in tableDef.Fields)
+                        {
+                            tableFields.Add(f);
+                        }
+
+                        if (tableFields.Find(p => p.Name == primaryKeyName) == null)
+                        {
+                            Field refField = tableDef.CreateField(primaryKeyName, DataTypeEnum.dbLong);
+
+                            refField.Attributes = 16;
+
+                            tableDef.Fields.Append(refField);
+                        }
+
+                        Indexes indexes = tableDef.Indexes;
+
+                        // A missing PrimaryKey index throws on lookup, so the catch builds one on
+                        // AutoID. UpdateTableData needs this index for Seek.
+                        try
+                        {
+                            primaryKey = indexes["PrimaryKey"];
+                        }
+                        catch (Exception ex)
+                        {
+                            Index tmpPrimaryKey = tableDef.CreateIndex("PrimaryKey");
+                            tmpPrimaryKey.Name = "PrimaryKey";
+                            tmpPrimaryKey.Required = true;
+                            tmpPrimaryKey.Primary = true;
+                            tmpPrimaryKey.IgnoreNulls = false;
+                            tmpPrimaryKey.Fields.Append(tableDef.CreateField(primaryKeyName, Missing.Value, Missing.Value));
+
+
+                            tableDef.Indexes.Append(tmpPrimaryKey);
+                            tableFields.Add(tableDef.Fields[primaryKeyName]);
+                        }
+
+                        try
+                        {
+                            secondaryKey = indexes["SecondaryKey"];
+
+                        }
+                        catch (Exception ex)
                         {
 
-                            if (type == DataTypeEnum.dbComplexText)
+                            secondaryKey = null;
+                        }
+
+                        // The type is declared outside the loop, so a DataTypeIEC that has no case
+                        // here keeps the type of the field before it.
+                        DataTypeEnum type = DataTypeEnum.dbInteger;
+                        foreach (var field in table.fields)
+                        {
+                            string validationText = null;
+                            string validationRule = null;
+                            int size = 0;
+                            string deftValue = null;
+                            bool allowZeroLength = false;
+
+                            switch (field.DataTypeIEC)
                             {
-                                // A WEIGHT value column is a Double with a "_raw" companion. Any
-                                // other type, or a Double without "_raw", means the field used to
-                                // be something else, so the column and its companions are dropped
-                                // and then rebuilt below. This loses the data in them.
-                                if (dbField.Type != (short)DataTypeEnum.dbDouble || tableFields.Find(p => p.Name.ToLower() == field.Ident.ToLower() + "_raw") == null)
+                                case DataTypeIEC.BOOL:
+                                    deftValue = "false";
+                                    type = DataTypeEnum.dbBoolean;
+                                    break;
+                                case DataTypeIEC.BYTE:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbByte;
+                                    break;
+                                case DataTypeIEC.DATE:
+                                    deftValue = "Date()";
+                                    size = 0;
+                                    type = DataTypeEnum.dbDate;
+                                    break;
+                                case  DataTypeIEC.DINT:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbLong;
+                                    break;
+                                case DataTypeIEC.DT:
+                                    deftValue = "Now()";
+                                    size = 50;
+                                    type = DataTypeEnum.dbDate;
+                                    break;
+                                case DataTypeIEC.DWORD:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbLong;
+                                    break;
+                                case DataTypeIEC.INT:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbInteger;
+                                    break;
+                                case DataTypeIEC.LINT:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbText;
+                                    break;
+                                case DataTypeIEC.LREAL:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbDouble;
+                                    break;
+                                case DataTypeIEC.LWORD:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbText;
+                                    break;
+                                case DataTypeIEC.REAL:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbSingle;
+                                    break;
+                                case DataTypeIEC.SINT:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbInteger;
+                                    validationText = field.Ident + ": Number must be between -127 and 127";
+                                    validationRule = "BETWEEN -127 AND 127";
+                                    break;
+                                case DataTypeIEC.STRING:
+                                    deftValue = "";
+                                    allowZeroLength = true;
+                                    type = DataTypeEnum.dbText;
+                                    // Each STRING field uses one byte per character, and one character
+                                    // is taken off the size, so 88 bits give 11 bytes and a text size
+                                    // of 10. WSTRING uses 16 bits per character.
+                                    size = ((field.Bits / 8) - 1);
+                                    field.Size = size;
+                                    break;
+                                case DataTypeIEC.WSTRING:
+                                    deftValue = "";
+                                    allowZeroLength = true;
+                                    type = DataTypeEnum.dbText;
+                                    size = ((field.Bits / 16) - 1);
+                                    field.Size = size;
+                                    break;
+                                case DataTypeIEC.TIME:
+                                    deftValue = "0";
+                                    size = 0;
+                                    type = DataTypeEnum.dbDouble;
+                                    break;
+                                case DataTypeIEC.TOD:
+                                    deftValue = "Time()";
+                                    size = 0;
+                                    type = DataTypeEnum.dbDate;
+                                    break;
+                                case DataTypeIEC.UDINT:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbDouble;
+                                    break;
+                                case DataTypeIEC.UINT:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbLong;
+                                    validationText = field.Ident + ": Number must be between 0 and 65536";
+                                    validationRule = "BETWEEN 0 AND 65536";
+                                    break;
+                                case DataTypeIEC.ULINT:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbText;
+                                    break;
+                                case DataTypeIEC.USINT:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbByte;
+                                    break;
+                                // WEIGHT is marked with dbComplexText only as a flag inside this
+                                // method. It is stored as a Double value column plus "_unit", "_raw"
+                                // and "_kg" columns, and no complex field is ever created.
+                                case DataTypeIEC.WEIGHT:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbComplexText;
+                                    break;
+                                case DataTypeIEC.WORD:
+                                    deftValue = "0";
+                                    type = DataTypeEnum.dbLong;
+                                    validationText = field.Ident + ": Number must be between 0 and 65536";
+                                    validationRule = "BETWEEN 0 AND 65536";
+                                    break;
+                            }
+
+                            Field dbField = tableFields.Find(p => p.Name.ToLower() == field.Ident.ToLower());
+                            if (dbField != null)
+                            {
+
+                                if (type == DataTypeEnum.dbComplexText)
                                 {
+                                    // A WEIGHT value column is a Double with a "_raw" companion. Any
+                                    // other type, or a Double without "_raw", means the field used to
+                                    // be something else, so the column and its companions are dropped
+                                    // and then rebuilt below. This loses the data in them.
+                                    if (dbField.Type != (short)DataTypeEnum.dbDouble || tableFields.Find(p => p.Name.ToLower() == field.Ident.ToLower() + "_raw") == null)
+                                    {
                                     
-                                    // The secondary key is dropped before a column is deleted,
-                                    // because a field that is part of an index cannot be deleted.
-                                    // It is rebuilt further down.
-                                    if (secondaryKey != null)
-                                    {
-                                        tableDef.Indexes.Delete(secondaryKey.Name);
-                                        secondaryKey = null;
-                                    }
+                                        // The secondary key is dropped before a column is deleted,
+                                        // because a field that is part of an index cannot be deleted.
+                                        // It is rebuilt further down.
+                                        if (secondaryKey != null)
+                                        {
+                                            tableDef.Indexes.Delete(secondaryKey.Name);
+                                            secondaryKey = null;
+                                        }
 
-                                    var fldName = field.Ident;
-                                    Field olddbField = tableFields.Find(p => p.Name.ToLower() == fldName.ToLower() + "_kg");
-                                    Field olddbField2 = tableFields.Find(p => p.Name.ToLower() == fldName.ToLower() + "_unit");
-                                    Field olddbField3 = tableFields.Find(p => p.Name.ToLower() == fldName.ToLower() + "_raw");
+                                        var fldName = field.Ident;
+                                        Field olddbField = tableFields.Find(p => p.Name.ToLower() == fldName.ToLower() + "_kg");
+                                        Field olddbField2 = tableFields.Find(p => p.Name.ToLower() == fldName.ToLower() + "_unit");
+                                        Field olddbField3 = tableFields.Find(p => p.Name.ToLower() == fldName.ToLower() + "_raw");
 
-                                    tableDef.Fields.Delete(fldName);
-                                    tableFields.Remove(dbField);
-                                    if (olddbField2 != null)
-                                    {
-                                        tableDef.Fields.Delete(fldName + "_unit");
-                                        tableFields.Remove(olddbField2);
+                                        tableDef.Fields.Delete(fldName);
+                                        tableFields.Remove(dbField);
+                                        if (olddbField2 != null)
+                                        {
+                                            tableDef.Fields.Delete(fldName + "_unit");
+                                            tableFields.Remove(olddbField2);
+                                        }
+                                        if (olddbField3 != null)
+                                        {
+                                            tableDef.Fields.Delete(fldName + "_raw");
+                                            tableFields.Remove(olddbField3);
+                                        }
+                                        if (olddbField != null)
+                                        {
+                                            tableDef.Fields.Delete(fldName + "_kg");
+                                            tableFields.Remove(olddbField);
+                                        }
+                                        dbField = null;
                                     }
-                                    if (olddbField3 != null)
-                                    {
-                                        tableDef.Fields.Delete(fldName + "_raw");
-                                        tableFields.Remove(olddbField3);
-                                    }
-                                    if (olddbField != null)
-                                    {
-                                        tableDef.Fields.Delete(fldName + "_kg");
-                                        tableFields.Remove(olddbField);
-                                    }
-                                    dbField = null;
                                 }
-                            }
-                            else
-                            {
-                                if (dbField.Type != (short)type)
+                                else
                                 {
-                                    if (secondaryKey != null)
+                                    if (dbField.Type != (short)type)
                                     {
-                                        tableDef.Indexes.Delete(secondaryKey.Name);
-                                        secondaryKey = null;
+                                        if (secondaryKey != null)
+                                        {
+                                            tableDef.Indexes.Delete(secondaryKey.Name);
+                                            secondaryKey = null;
+                                        }
+
+                                        tableFields.Remove(dbField);
+                                        tableDef.Fields.Delete(field.Ident);
+
+                                        dbField = null;
                                     }
-
-                                    tableFields.Remove(dbField);
-                                    tableDef.Fields.Delete(field.Ident);
-
-                                    dbField = null;
                                 }
                             }
+
+                            if (dbField == null)
+                            {
+                                if (type == DataTypeEnum.dbComplexText)
+                                {
+                                    dbField = tableDef.CreateField(field.Ident, DataTypeEnum.dbDouble);
+                                    tableDef.Fields.Append(dbField);
+                                    dbField = tableDef.CreateField(field.Ident + "_unit", DataTypeEnum.dbText, 3);
+                                    dbField.DefaultValue = "kg";
+                                    dbField.AllowZeroLength = true;
+                                    tableFields.Add(dbField);
+                                    tableDef.Fields.Append(dbField);
+                                    dbField.Properties.Append(tableDef.CreateProperty("DataTypeIEC", DataTypeEnum.dbText, DataTypeIEC.WEIGHT_UNIT.ToString()));
+                                    dbField = tableDef.CreateField(field.Ident + "_raw", DataTypeEnum.dbMemo);
+                                    dbField.DefaultValue = "*";
+                                    tableFields.Add(dbField);
+                                    tableDef.Fields.Append(dbField);
+                                    dbField.Properties.Append(tableDef.CreateProperty("DataTypeIEC", DataTypeEnum.dbText, DataTypeIEC.WEIGHT_RAW.ToString()));
+                                    dbField = tableDef.CreateField(field.Ident + "_kg", DataTypeEnum.dbDouble);
+                                    dbField.DefaultValue = "0";
+                                    tableFields.Add(dbField);
+                                    tableDef.Fields.Append(dbField);
+                                    dbField.Properties.Append(tableDef.CreateProperty("DataTypeIEC", DataTypeEnum.dbText, DataTypeIEC.WEIGHT_KG.ToString()));
+                                    // dbField is reset to the value column, so the default value and
+                                    // DataTypeIEC property below apply to it. The tableFields.Add
+                                    // further down covers the value column, which was not added above.
+                                    dbField = tableDef.Fields[field.Ident];
+                                }
+                                else
+                                {
+
+                                    dbField = tableDef.CreateField(field.Ident, type, size);
+                                    tableDef.Fields.Append(dbField);
+                                }
+
+                                if (String.IsNullOrEmpty(deftValue) == false)
+                                {
+                                    dbField.DefaultValue = deftValue;
+                                }
+                                if (String.IsNullOrEmpty(validationText) == false)
+                                {
+                                    dbField.ValidationText = validationText;
+                                }
+                                if (String.IsNullOrEmpty(validationRule) == false)
+                                {
+                                    dbField.ValidationRule = validationRule;
+                                }
+                                if (allowZeroLength == true)
+                                {
+                                    dbField.AllowZeroLength = true;
+                                }
+
+                                dbField.Properties.Append(tableDef.CreateProperty("DataTypeIEC", DataTypeEnum.dbText, field.DataTypeIEC.ToString()));
+
+                                tableFields.Add(dbField);
+                            }
                         }
 
-                        if (dbField == null)
+                        foreach (Field myField in tableFields)
                         {
-                            if (type == DataTypeEnum.dbComplexText)
+                            Field dbField = myField;
+                            string fieldName = dbField.Name;
+                            // Companion columns are skipped by their suffix alone, so a configured
+                            // field whose own name ends in "_unit", "_raw" or "_kg" is never removed
+                            // this way.
+                            if (fieldName == primaryKeyName || fieldName.EndsWith("_unit") || fieldName.EndsWith("_raw") || fieldName.EndsWith("_kg")) { continue; }
+                            // Columns no longer in the configuration are dropped together with any
+                            // weight companions. Names are compared without regard to case.
+                            if (table.fields.Find(p => p.Ident.ToLower() == fieldName.ToLower()) == null)
                             {
-                                dbField = tableDef.CreateField(field.Ident, DataTypeEnum.dbDouble);
-                                tableDef.Fields.Append(dbField);
-                                dbField = tableDef.CreateField(field.Ident + "_unit", DataTypeEnum.dbText, 3);
-                                dbField.DefaultValue = "kg";
-                                dbField.AllowZeroLength = true;
-                                tableFields.Add(dbField);
-                                tableDef.Fields.Append(dbField);
-                                dbField.Properties.Append(tableDef.CreateProperty("DataTypeIEC", DataTypeEnum.dbText, DataTypeIEC.WEIGHT_UNIT.ToString()));
-                                dbField = tableDef.CreateField(field.Ident + "_raw", DataTypeEnum.dbMemo);
-                                dbField.DefaultValue = "*";
-                                tableFields.Add(dbField);
-                                tableDef.Fields.Append(dbField);
-                                dbField.Properties.Append(tableDef.CreateProperty("DataTypeIEC", DataTypeEnum.dbText, DataTypeIEC.WEIGHT_RAW.ToString()));
-                                dbField = tableDef.CreateField(field.Ident + "_kg", DataTypeEnum.dbDouble);
-                                dbField.DefaultValue = "0";
-                                tableFields.Add(dbField);
-                                tableDef.Fields.Append(dbField);
-                                dbField.Properties.Append(tableDef.CreateProperty("DataTypeIEC", DataTypeEnum.dbText, DataTypeIEC.WEIGHT_KG.ToString()));
-                                // dbField is reset to the value column, so the default value and
-                                // DataTypeIEC property below apply to it. The tableFields.Add
-                                // further down covers the value column, which was not added above.
-                                dbField = tableDef.Fields[field.Ident];
-                            }
-                            else
-                            {
+                                if (secondaryKey != null)
+                                {
+                                    tableDef.Indexes.Delete(secondaryKey.Name);
+                                    secondaryKey = null;
+                                }
 
-                                dbField = tableDef.CreateField(field.Ident, type, size);
-                                tableDef.Fields.Append(dbField);
-                            }
 
-                            if (String.IsNullOrEmpty(deftValue) == false)
-                            {
-                                dbField.DefaultValue = deftValue;
-                            }
-                            if (String.IsNullOrEmpty(validationText) == false)
-                            {
-                                dbField.ValidationText = validationText;
-                            }
-                            if (String.IsNullOrEmpty(validationRule) == false)
-                            {
-                                dbField.ValidationRule = validationRule;
-                            }
-                            if (allowZeroLength == true)
-                            {
-                                dbField.AllowZeroLength = true;
-                            }
+                                if (tableFields.Find(p => p.Name.ToLower() == fieldName.ToLower() + "_unit") != null)
+                                {
+                                    tableDef.Fields.Delete(fieldName + "_unit");
+                                }
+                                if (tableFields.Find(p => p.Name.ToLower() == fieldName.ToLower() + "_raw") != null)
+                                {
+                                    tableDef.Fields.Delete(fieldName + "_raw");
+                                }
+                                if (tableFields.Find(p => p.Name.ToLower() == fieldName.ToLower() + "_kg") != null)
+                                {
+                                    tableDef.Fields.Delete(fieldName + "_kg");
+                                }
+                                tableDef.Fields.Delete(fieldName);
 
-                            dbField.Properties.Append(tableDef.CreateProperty("DataTypeIEC", DataTypeEnum.dbText, field.DataTypeIEC.ToString()));
 
-                            tableFields.Add(dbField);
+                            }
                         }
-                    }
 
-                    foreach (Field myField in tableFields)
-                    {
-                        Field dbField = myField;
-                        string fieldName = dbField.Name;
-                        // Companion columns are skipped by their suffix alone, so a configured
-                        // field whose own name ends in "_unit", "_raw" or "_kg" is never removed
-                        // this way.
-                        if (fieldName == primaryKeyName || fieldName.EndsWith("_unit") || fieldName.EndsWith("_raw") || fieldName.EndsWith("_kg")) { continue; }
-                        // Columns no longer in the configuration are dropped together with any
-                        // weight companions. Names are compared without regard to case.
-                        if (table.fields.Find(p => p.Ident.ToLower() == fieldName.ToLower()) == null)
+                        // The secondary key is kept only if it has exactly the configured index
+                        // fields. Any field missing or extra means it is deleted and created again.
+                        if (secondaryKey != null)
                         {
-                            if (secondaryKey != null)
+                            bool removeIt = false;
+                            foreach (DeviceField field in keyFieldList)
+                            {
+                                dynamic item;
+                                try
+                                {
+                                    item = secondaryKey.Fields[field.Ident];
+                                }
+                                catch (Exception ex)
+                                {
+                                    removeIt = true;
+                                    break;
+                                }
+
+                            }
+
+                            foreach (Field item in secondaryKey.Fields)
+                            {
+                                if (keyFieldList.Find(p => p.Ident.ToLower() == item.Name.ToLower()) == null)
+                                {
+                                    removeIt = true;
+                                    break;
+                                }
+                            }
+
+                            if (removeIt == true)
                             {
                                 tableDef.Indexes.Delete(secondaryKey.Name);
                                 secondaryKey = null;
                             }
 
-
-                            if (tableFields.Find(p => p.Name.ToLower() == fieldName.ToLower() + "_unit") != null)
-                            {
-                                tableDef.Fields.Delete(fieldName + "_unit");
-                            }
-                            if (tableFields.Find(p => p.Name.ToLower() == fieldName.ToLower() + "_raw") != null)
-                            {
-                                tableDef.Fields.Delete(fieldName + "_raw");
-                            }
-                            if (tableFields.Find(p => p.Name.ToLower() == fieldName.ToLower() + "_kg") != null)
-                            {
-                                tableDef.Fields.Delete(fieldName + "_kg");
-                            }
-                            tableDef.Fields.Delete(fieldName);
-
-
                         }
-                    }
 
-                    // The secondary key is kept only if it has exactly the configured index
-                    // fields. Any field missing or extra means it is deleted and created again.
-                    if (secondaryKey != null)
-                    {
-                        bool removeIt = false;
-                        foreach (DeviceField field in keyFieldList)
+                        // A new secondary key is always unique. A table whose fields are marked as
+                        // index therefore rejects duplicate key combinations until UpdateSecondaryKey
+                        // relaxes it.
+                        if (secondaryKey == null && keyFieldList.Count > 0)
                         {
-                            dynamic item;
-                            try
+                            secondaryKey = tableDef.CreateIndex("SecondaryKey");
+                            secondaryKey.Name = "SecondaryKey";
+                            secondaryKey.Primary = false;
+                            secondaryKey.Required = true;
+                            secondaryKey.IgnoreNulls = false;
+                            secondaryKey.Unique = true;
+
+                            foreach (DeviceField field in keyFieldList)
                             {
-                                item = secondaryKey.Fields[field.Ident];
-                            }
-                            catch (Exception ex)
-                            {
-                                removeIt = true;
-                                break;
+                                secondaryKey.Fields.Append(tableDef.CreateField(field.Ident, Missing.Value, Missing.Value));
                             }
 
+                            tableDef.Indexes.Append(secondaryKey);
                         }
-
-                        foreach (Field item in secondaryKey.Fields)
-                        {
-                            if (keyFieldList.Find(p => p.Ident.ToLower() == item.Name.ToLower()) == null)
-                            {
-                                removeIt = true;
-                                break;
-                            }
-                        }
-
-                        if (removeIt == true)
-                        {
-                            tableDef.Indexes.Delete(secondaryKey.Name);
-                            secondaryKey = null;
-                        }
-
-                    }
-
-                    // A new secondary key is always unique. A table whose fields are marked as
-                    // index therefore rejects duplicate key combinations until UpdateSecondaryKey
-                    // relaxes it.
-                    if (secondaryKey == null && keyFieldList.Count > 0)
-                    {
-                        secondaryKey = tableDef.CreateIndex("SecondaryKey");
-                        secondaryKey.Name = "SecondaryKey";
-                        secondaryKey.Primary = false;
-                        secondaryKey.Required = true;
-                        secondaryKey.IgnoreNulls = false;
-                        secondaryKey.Unique = true;
-
-                        foreach (DeviceField field in keyFieldList)
-                        {
-                            secondaryKey.Fields.Append(tableDef.CreateField(field.Ident, Missing.Value, Missing.Value));
-                        }
-
-                        tableDef.Indexes.Append(secondaryKey);
                     }
                 }
-                database.Close();
+                finally
+                {
+                    database.Close();
+                }
                 database = null;
                 engine = null;
             }
@@ -765,9 +783,10 @@ namespace Plugin.Common
             lock (locker)
             {
                 string databasePath = projectPath + deviceTable.Device.Project.Name + @"\" + deviceTable.Device.GUID + @"\Data.accdb";
+                OleDbConnection oConn = null;
                 try
                 {
-                    OleDbConnection oConn = new OleDbConnection("Provider=Microsoft.ACE.OLEDB.12.0;data source=" + databasePath);
+                    oConn = new OleDbConnection("Provider=Microsoft.ACE.OLEDB.12.0;data source=" + databasePath);
                     oConn.Open();
                     OleDbDataAdapter oAdapter = new OleDbDataAdapter();
                     OleDbCommand oCommand = new OleDbCommand();
@@ -791,6 +810,10 @@ namespace Plugin.Common
                 }
                 catch (Exception ex)
                 {
+                    if (oConn != null)
+                    {
+                        oConn.Close();
+                    }
                     return null;
                 }
             }
@@ -801,11 +824,12 @@ namespace Plugin.Common
             lock (locker)
             {
                 string databasePath = projectPath + deviceTable.Device.Project.Name + @"\" + deviceTable.Device.GUID + @"\Data.accdb";
+                OleDbConnection oConn = null;
                 try
                 {
 
 
-                    OleDbConnection oConn = new OleDbConnection("Provider=Microsoft.ACE.OLEDB.12.0;data source=" + databasePath);
+                    oConn = new OleDbConnection("Provider=Microsoft.ACE.OLEDB.12.0;data source=" + databasePath);
                     oConn.Open();
                     OleDbDataAdapter oAdapter = new OleDbDataAdapter();
                     OleDbCommand oCommand = new OleDbCommand();
@@ -860,6 +884,10 @@ namespace Plugin.Common
                 }
                 catch (Exception ex)
                 {
+                    if (oConn != null)
+                    {
+                        oConn.Close();
+                    }
                     // Any failure, including a missing table, gives null rather than an exception,
                     // so callers must check for null.
                     return null;
@@ -883,20 +911,32 @@ namespace Plugin.Common
                 DBEngine engine = new DBEngine();
 
                 Database database = engine.OpenDatabase(databasePath);
-                Recordset rs = database.OpenRecordset(table.TableName);
-                // Seek needs a current index, so "PrimaryKey" must exist on the table, as
-                // UpdateTableSchema ensures; every lookup below matches column 0 of the DataTable
-                // against that index.
-                rs.Index = "PrimaryKey";
-
-                // Columns are matched to recordset fields by position, so the DataTable must have
-                // been filled with "Select *" from the same table and keep its column order. Index
-                // 0 is taken to be the AutoID key.
-                Field[] fields = new Field[table.Columns.Count];
-
-                for (int x = 0; x < table.Columns.Count; x++)
+                Recordset rs = null;
+                Field[] fields = null;
+                try
                 {
-                    fields[x] = rs.Fields[x];
+                    rs = database.OpenRecordset(table.TableName);
+                    // Seek needs a current index, so "PrimaryKey" must exist on the table, as
+                    // UpdateTableSchema ensures; every lookup below matches column 0 of the DataTable
+                    // against that index.
+                    rs.Index = "PrimaryKey";
+
+                    // Columns are matched to recordset fields by position, so the DataTable must have
+                    // been filled with "Select *" from the same table and keep its column order. Index
+                    // 0 is taken to be the AutoID key.
+                    fields = new Field[table.Columns.Count];
+
+                    for (int x = 0; x < table.Columns.Count; x++)
+                    {
+                        fields[x] = rs.Fields[x];
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // A missing table, index or column closes the database and the error goes on
+                    // to the caller.
+                    database.Close();
+                    throw;
                 }
 
                 try
@@ -1025,7 +1065,9 @@ namespace Plugin.Common
                 }
                 catch (Exception ex)
                 {
-
+                    MessageBoxManager.Register();
+                    MessageBox.Show(ex.Message, "Clear Table", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBoxManager.Unregister();
                 }
 
                 database.Close();
