@@ -101,7 +101,7 @@ namespace Microsoft.Office.Interop.Access.Dao
         internal void Fail(int number, string description)
         {
             Errors.items.Clear();
-            Errors.items.Add(new Error { Number = number, Description = description });
+            Errors.items.Add(new Error { Number = number });
             throw new COMException(description);
         }
     }
@@ -109,8 +109,6 @@ namespace Microsoft.Office.Interop.Access.Dao
     public class Error
     {
         public int Number { get; internal set; }
-
-        public string Description { get; internal set; }
     }
 
     public class Errors : IEnumerable
