@@ -208,7 +208,7 @@ namespace Plugin.Common
             lock (locker)
             {
 
-                List<string> tmp = new List<string>();
+                List<string> keyFieldNames = new List<string>();
 
                 string databasePath = projectPath + deviceTable.Device.Project.Name + @"\" + deviceTable.Device.GUID + @"\Data.accdb";
 
@@ -227,23 +227,23 @@ namespace Plugin.Common
 
                 try
                 {
-                    TableDef fooTable = database.TableDefs[deviceTable.Name];
+                    TableDef tableDef = database.TableDefs[deviceTable.Name];
 
-                    Index myIndex = fooTable.Indexes["SecondaryKey"];
+                    Index secondaryKey = tableDef.Indexes["SecondaryKey"];
 
                     // Only a unique index is replaced, with a non-unique one on the same fields. A
                     // non-unique index is left alone, so the unique flag is ignored when it is true.
-                    if (myIndex.Unique == true)
+                    if (secondaryKey.Unique == true)
                     {
 
-                        foreach (dynamic oldIndexItem in myIndex.Fields)
+                        foreach (Field oldIndexField in secondaryKey.Fields)
                         {
-                            tmp.Add(((Field)oldIndexItem).Name);
+                            keyFieldNames.Add(oldIndexField.Name);
                         }
 
                         try
                         {
-                            fooTable.Indexes.Delete("SecondaryKey");
+                            tableDef.Indexes.Delete("SecondaryKey");
                         }
                         catch (Exception ex)
                         {
@@ -252,19 +252,19 @@ namespace Plugin.Common
 
                         // The index has to be created again, because the unique setting of an index that
                         // was already appended cannot be changed.
-                        myIndex = fooTable.CreateIndex("SecondaryKey");
-                        myIndex.Name = "SecondaryKey";
-                        myIndex.Primary = false;
-                        myIndex.Required = true;
-                        myIndex.IgnoreNulls = false;
-                        myIndex.Unique = false;
+                        secondaryKey = tableDef.CreateIndex("SecondaryKey");
+                        secondaryKey.Name = "SecondaryKey";
+                        secondaryKey.Primary = false;
+                        secondaryKey.Required = true;
+                        secondaryKey.IgnoreNulls = false;
+                        secondaryKey.Unique = false;
 
-                        foreach (string item in tmp)
+                        foreach (string item in keyFieldNames)
                         {
-                            myIndex.Fields.Append(fooTable.CreateField(item, Missing.Value, Missing.Value));
+                            secondaryKey.Fields.Append(tableDef.CreateField(item, Missing.Value, Missing.Value));
                         }
 
-                        fooTable.Indexes.Append(myIndex);
+                        tableDef.Indexes.Append(secondaryKey);
 
                     }
                 }
