@@ -401,7 +401,7 @@ namespace Plugin.Common
                         // The type is declared outside the loop, so a DataTypeIEC that has no case
                         // here keeps the type of the field before it.
                         DataTypeEnum type = DataTypeEnum.dbInteger;
-                        foreach (var field in table.fields)
+                        foreach (DeviceField field in table.fields)
                         {
                             string validationText = null;
                             string validationRule = null;
@@ -545,27 +545,26 @@ namespace Plugin.Common
                                             secondaryKey = null;
                                         }
 
-                                        var fldName = field.Ident;
-                                        Field olddbField = tableFields.Find(p => p.Name.ToLower() == fldName.ToLower() + "_kg");
-                                        Field olddbField2 = tableFields.Find(p => p.Name.ToLower() == fldName.ToLower() + "_unit");
-                                        Field olddbField3 = tableFields.Find(p => p.Name.ToLower() == fldName.ToLower() + "_raw");
+                                        Field oldKgField = tableFields.Find(p => p.Name.ToLower() == field.Ident.ToLower() + "_kg");
+                                        Field oldUnitField = tableFields.Find(p => p.Name.ToLower() == field.Ident.ToLower() + "_unit");
+                                        Field oldRawField = tableFields.Find(p => p.Name.ToLower() == field.Ident.ToLower() + "_raw");
 
-                                        tableDef.Fields.Delete(fldName);
+                                        tableDef.Fields.Delete(field.Ident);
                                         tableFields.Remove(dbField);
-                                        if (olddbField2 != null)
+                                        if (oldUnitField != null)
                                         {
-                                            tableDef.Fields.Delete(fldName + "_unit");
-                                            tableFields.Remove(olddbField2);
+                                            tableDef.Fields.Delete(field.Ident + "_unit");
+                                            tableFields.Remove(oldUnitField);
                                         }
-                                        if (olddbField3 != null)
+                                        if (oldRawField != null)
                                         {
-                                            tableDef.Fields.Delete(fldName + "_raw");
-                                            tableFields.Remove(olddbField3);
+                                            tableDef.Fields.Delete(field.Ident + "_raw");
+                                            tableFields.Remove(oldRawField);
                                         }
-                                        if (olddbField != null)
+                                        if (oldKgField != null)
                                         {
-                                            tableDef.Fields.Delete(fldName + "_kg");
-                                            tableFields.Remove(olddbField);
+                                            tableDef.Fields.Delete(field.Ident + "_kg");
+                                            tableFields.Remove(oldKgField);
                                         }
                                         dbField = null;
                                     }
@@ -645,10 +644,9 @@ namespace Plugin.Common
                             }
                         }
 
-                        foreach (Field myField in tableFields)
+                        foreach (Field tableField in tableFields)
                         {
-                            Field dbField = myField;
-                            string fieldName = dbField.Name;
+                            string fieldName = tableField.Name;
                             // Companion columns are skipped by their suffix alone, so a configured
                             // field whose own name ends in "_unit", "_raw" or "_kg" is never removed
                             // this way.
