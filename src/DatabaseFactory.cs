@@ -69,7 +69,7 @@ namespace Plugin.Common
                     {
                         // Compacting writes a new file. The original is deleted and replaced only
                         // after the copy succeeds, so a failure leaves the original in place.
-                        engine.CompactDatabase(databasePath, tempDatabasePath, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
+                        engine.CompactDatabase(databasePath, tempDatabasePath, Missing.Value, Missing.Value, Missing.Value);
 
                         engine = null;
 
@@ -342,9 +342,9 @@ namespace Plugin.Common
 
                             Field refField = tableDef.CreateField(primaryKeyName, DataTypeEnum.dbLong);
 
-                            // 16 is the auto-increment attribute for a Long field, which makes AutoID
-                            // the key that the engine assigns.
-                            refField.Attributes = 16;
+                            // The auto-increment attribute makes AutoID the key that the engine
+                            // assigns.
+                            refField.Attributes = (int)FieldAttributeEnum.dbAutoIncrField;
 
                             tableDef.Fields.Append(refField);
 
@@ -360,7 +360,7 @@ namespace Plugin.Common
                         {
                             Field refField = tableDef.CreateField(primaryKeyName, DataTypeEnum.dbLong);
 
-                            refField.Attributes = 16;
+                            refField.Attributes = (int)FieldAttributeEnum.dbAutoIncrField;
 
                             tableDef.Fields.Append(refField);
                         }

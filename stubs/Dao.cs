@@ -29,6 +29,11 @@ namespace Microsoft.Office.Interop.Access.Dao
         dbComplexText = 109
     }
 
+    public enum FieldAttributeEnum
+    {
+        dbAutoIncrField = 16
+    }
+
     public class DBEngine
     {
         private List<Database> databases = new List<Database>();
@@ -497,7 +502,7 @@ namespace Microsoft.Office.Interop.Access.Dao
             buffer = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             foreach (Field field in table.Fields)
             {
-                if ((field.Attributes & 16) != 0)
+                if ((field.Attributes & (int)FieldAttributeEnum.dbAutoIncrField) != 0)
                 {
                     buffer[field.Name] = table.nextAutoNumber++;
                 }
