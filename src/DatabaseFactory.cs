@@ -835,9 +835,9 @@ namespace Plugin.Common
                     // Each field that has a condition adds a clause with a positional "?"
                     // parameter. OLE DB binds these by order, so parameters must be added in the
                     // same order as the clauses.
-                    int selCounter = deviceTable.fields.FindAll(p => p.ConditionType != ConditionType.NONE).Count;
+                    int conditionCount = deviceTable.fields.FindAll(p => p.ConditionType != ConditionType.NONE).Count;
                     string queryString = "Select * From [" + deviceTable.Name + "]";
-                    if (selCounter > 0)
+                    if (conditionCount > 0)
                     {
                         queryString = queryString + " WHERE";
                         foreach (DeviceField field in deviceTable.fields)
