@@ -364,7 +364,7 @@ namespace Microsoft.Office.Interop.Access.Dao
         public short Type { get; set; }
 
         /// <summary>
-        /// 16 makes the field auto-increment.
+        /// FieldAttributeEnum.dbAutoIncrField makes the field auto-increment.
         /// </summary>
         public int Attributes { get; set; }
 
@@ -380,7 +380,6 @@ namespace Microsoft.Office.Interop.Access.Dao
 
         public object Value
         {
-            get { return recordset.GetValue(Name); }
             set { recordset.SetValue(this, value); }
         }
 
@@ -558,11 +557,6 @@ namespace Microsoft.Office.Interop.Access.Dao
         {
             current = null;
             buffer = null;
-        }
-
-        internal object GetValue(string name)
-        {
-            return Get(buffer ?? current, name);
         }
 
         internal void SetValue(Field field, object value)

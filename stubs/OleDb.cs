@@ -2,7 +2,7 @@
 // Microsoft.ACE.OLEDB), which needs Windows; Mono's own OleDb classes only throw
 // NotImplementedException. It reads the database files of the DAO stand-in (stubs/Dao.cs)
 // through the same code, and understands only the SELECTs that DatabaseFactory writes:
-// "Select * From [T]", optionally with WHERE conditions "[column] op ?" or "column=literal"
+// "Select * From [T]", optionally with WHERE conditions "[column] op ?" or "column=number"
 // joined by AND.
 using System.Collections.Generic;
 using System.Data.Common;
@@ -126,10 +126,6 @@ namespace System.Data.OleDb
                 if (value == "?")
                 {
                     values.Add(SelectCommand.Parameters.values[parameter++]);
-                }
-                else if (value.StartsWith("'"))
-                {
-                    values.Add(value.Trim('\''));
                 }
                 else
                 {
